@@ -1,3 +1,4 @@
+using MvvmHelpers;
 using SMLoggerFree.Data.ReportModels;
 using System.Collections.Generic;
 using System.ComponentModel;

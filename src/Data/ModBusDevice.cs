@@ -3,8 +3,6 @@ using SMLoggerFree.Connection;
 using SMLoggerFree.Converters;
 using SMLoggerFree.Data.ReportModels;
 using SMLoggerFree.GraphQL;
-using SMLoggerFree.GraphQL.GqlQueryBuilders;
-using SMLoggerFree.Messenger;
 using SMLoggerFree.ViewModels;
 using System;
 using System.Collections.Generic;

@@ -10,6 +10,8 @@ using SMLoggerFree.Observable2;
 using System.Net.Sockets;
 using ModbusLibrary;
 using System.Net;
+using MvvmHelpers;
+using BaseViewModel = SMLoggerFree.ViewModels.BaseViewModel;
 
 namespace SMLoggerFree.Data
 {

@@ -6,6 +6,7 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 
+using SMLoggerFree.Commands;
 using SMLoggerFree.Connection;
 using SMLoggerFree.Data;
 
@@ -32,7 +33,8 @@ using ClosedXML.Excel;
 using GongSolutions.Wpf.DragDrop;
 
 using LiveCharts;
-using LiveCharts.Definitions.Series;
+
+using MvvmHelpers;
 
 namespace SMLoggerFree.ViewModels
 {

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SMLoggerFree
+{
+    public partial class App : Application
+    {
+    }
+}
