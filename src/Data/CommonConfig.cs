@@ -67,7 +67,7 @@ namespace SMLoggerFree.Data
 		private bool isReadAllParametersActive = false;
 		private bool isReadWriteActive = false;
 		private bool isReadReportActive = false;
-		private string selectedReportType = "Перенапряжение";
+		private string selectedReportType = "Повышенное напряжение";
 		private bool selectedReportOverVoltage = false;
 		private bool selectedReportLowVoltage = false;
 		private bool selectedReportOverStrength = false;

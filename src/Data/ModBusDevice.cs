@@ -1334,7 +1334,7 @@ namespace SMLoggerFree.Data
             // The bytes are year (two digits after 20), month, day, hour, minute and second.
             // Example: {24,3,15,10,5,9} gives "15.3.2024 10:5:9", with no zero padding. Any field
             // out of range gives "Некорректная дата".
-            if (slice[2] < 32 && slice[1] < 13 && slice[0] < 25 && slice[3] < 25 && slice[4] < 61 && slice[5] < 61)
+            if (slice[2] < 32 && slice[1] < 13 && slice[0] < 100 && slice[3] < 25 && slice[4] < 61 && slice[5] < 61)
             {
                 time = slice[2].ToString() + "." + slice[1].ToString() + ".20" + slice[0].ToString() + " " + slice[3].ToString() + ":" + slice[4].ToString() + ":" + slice[5].ToString();
             }

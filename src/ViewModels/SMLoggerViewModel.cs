@@ -325,12 +325,13 @@ namespace SMLoggerFree.ViewModels
                 name = Convert.ToInt32(id) + 1;
             } catch { }
 
-            // Each new device gets parameters from basic_config.xml next to the executable. If
-            // that file is missing or unreadable, the device is added with no parameters.
-            // DefaultParametersPath is read but not used for this.
+            // Each new device gets parameters from the default parameters file chosen in the "Файл"
+            // menu, or from basic_config.xml next to the executable when none is chosen. If that
+            // file is missing or unreadable, the device is added with no parameters.
             try {
                 XmlSerializer serializer = new XmlSerializer(typeof(List<ModBusParameter>));
-                using (FileStream settingsFile = new FileStream(AppDomain.CurrentDomain.BaseDirectory + "\\basic_config.xml", FileMode.Open)) {
+                string path = string.IsNullOrEmpty(defSettings) ? AppDomain.CurrentDomain.BaseDirectory + "\\basic_config.xml" : defSettings;
+                using (FileStream settingsFile = new FileStream(path, FileMode.Open)) {
                     parameters = (List<ModBusParameter>)serializer.Deserialize(settingsFile);
                 }
             } catch (Exception) { }
