@@ -3,7 +3,6 @@ using Xunit;
 
 namespace SMLoggerFree.Tests
 {
-    [Collection("Settings")]
     public class SettingsTests
     {
         [Fact]
