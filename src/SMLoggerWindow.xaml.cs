@@ -1,5 +1,7 @@
 using SMLoggerFree.ViewModels;
+using System.Collections.Generic;
 using System.Windows;
+using System.Windows.Controls;
 
 namespace SMLoggerFree
 {
@@ -9,6 +11,15 @@ namespace SMLoggerFree
     /// </summary>
     public partial class SMLoggerWindow : Window
     {
+        private static readonly Dictionary<string, string> ReportHeaders = new Dictionary<string, string>
+        {
+            { "FirstDate", "Начало" },
+            { "SecondDate", "Окончание" },
+            { "FirstValue", "Значение 1" },
+            { "SecondValue", "Значение 2" },
+            { "ThirdValue", "Значение 3" },
+        };
+
         public SMLoggerWindow()
         {
             InitializeComponent();
@@ -17,6 +28,16 @@ namespace SMLoggerFree
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             ((SMLoggerViewModel)DataContext).LoadFileOnStart.Execute(null);
+        }
+
+        private void ReportTable_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
+        {
+            e.Column.Header = ReportHeaders[e.PropertyName];
+        }
+
+        private void Log_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            ((TextBox)sender).ScrollToEnd();
         }
     }
 }
