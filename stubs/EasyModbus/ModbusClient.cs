@@ -1,9 +1,8 @@
 // Stand-in for EasyModbus's ModbusClient (not served here): a Modbus RTU master on a serial port,
-// or on a TCP socket for the (ip, port) form, with only the members this program calls.
+// with only the members this program calls. The (ip, port) form only keeps its address: the
+// program reaches TCP devices through ModbusRtuMasterOverTcp.
 using System;
-using System.IO;
 using System.IO.Ports;
-using System.Net.Sockets;
 
 namespace EasyModbus
 {
@@ -12,7 +11,6 @@ namespace EasyModbus
         public enum RegisterOrder { LowHigh, HighLow }
 
         private readonly SerialPort serialPort;
-        private TcpClient tcpClient;
 
         public ModbusClient(string serialPort)
         {
@@ -35,37 +33,26 @@ namespace EasyModbus
         public int Port { get; set; }
         public byte UnitIdentifier { get; set; } = 1;
 
-        public bool Connected => serialPort != null ? serialPort.IsOpen : tcpClient != null && tcpClient.Connected;
+        public bool Connected => serialPort != null && serialPort.IsOpen;
 
         public void Connect()
         {
-            if (serialPort != null)
-            {
-                serialPort.BaudRate = Baudrate;
-                serialPort.Parity = Parity;
-                serialPort.StopBits = StopBits;
-                serialPort.DataBits = 8;
-                serialPort.Open();
-            }
-            else
-            {
-                tcpClient = new TcpClient(IPAddress, Port);
-            }
+            serialPort.BaudRate = Baudrate;
+            serialPort.Parity = Parity;
+            serialPort.StopBits = StopBits;
+            serialPort.DataBits = 8;
+            serialPort.Open();
         }
 
         public void Disconnect()
         {
-            if (serialPort != null && serialPort.IsOpen) serialPort.Close();
-            tcpClient?.Close();
-            tcpClient = null;
+            if (Connected) serialPort.Close();
         }
-
-        private Stream Stream => serialPort != null ? serialPort.BaseStream : tcpClient.GetStream();
 
         /// <summary>Function 3; each register comes back as a signed 16-bit value.</summary>
         public int[] ReadHoldingRegisters(int startingAddress, int quantity)
         {
-            byte[] reply = RtuFrame.Transact(Stream, UnitIdentifier,
+            byte[] reply = RtuFrame.Transact(serialPort.BaseStream, UnitIdentifier,
                 new byte[] { 3, (byte)(startingAddress >> 8), (byte)startingAddress, (byte)(quantity >> 8), (byte)quantity },
                 ConnectionTimeout, NumberOfRetries);
             int[] registers = new int[quantity];
@@ -77,7 +64,7 @@ namespace EasyModbus
         /// <summary>Function 6.</summary>
         public void WriteSingleRegister(int startingAddress, int value)
         {
-            RtuFrame.Transact(Stream, UnitIdentifier,
+            RtuFrame.Transact(serialPort.BaseStream, UnitIdentifier,
                 new byte[] { 6, (byte)(startingAddress >> 8), (byte)startingAddress, (byte)(value >> 8), (byte)value },
                 ConnectionTimeout, NumberOfRetries);
         }

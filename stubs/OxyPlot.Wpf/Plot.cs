@@ -1,11 +1,10 @@
 // Stand-in for OxyPlot.Wpf's chart controls (a renderer, not served here; OxyPlot.Core is): a Plot
 // with line series and axes whose properties can be set and bound from XAML. It draws no chart; it
-// shows the plot's title and how many points each visible series holds.
+// shows the plot's title.
 using OxyPlot.Axes;
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -18,10 +17,11 @@ namespace OxyPlot.Wpf
     public class Plot : ContentControl
     {
         public static readonly DependencyProperty TitleProperty = DependencyProperty.Register(
-            "Title", typeof(string), typeof(Plot), new PropertyMetadata(null, (d, e) => ((Plot)d).Refresh()));
+            "Title", typeof(string), typeof(Plot));
 
         public Plot()
         {
+            SetBinding(ContentProperty, new Binding(nameof(Title)) { Source = this });
             Series.CollectionChanged += OnPartsChanged;
             Axes.CollectionChanged += OnPartsChanged;
         }
@@ -39,33 +39,16 @@ namespace OxyPlot.Wpf
         private void OnPartsChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             foreach (FrameworkElement part in e.NewItems ?? new object[0])
-            {
                 part.SetBinding(DataContextProperty, new Binding(nameof(DataContext)) { Source = this });
-                if (part is LineSeries series) series.Changed += Refresh;
-            }
-            Refresh();
-        }
-
-        internal void Refresh()
-        {
-            Content = Title + "\n" + string.Join("\n", Series.Where(s => s.Visibility == Visibility.Visible)
-                .Select(s => (s.Title ?? "") + ": " + (s.ItemsSource?.Cast<object>().Count() ?? 0)));
         }
     }
 
     public class LineSeries : FrameworkElement
     {
         public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(
-            "ItemsSource", typeof(IEnumerable), typeof(LineSeries), new PropertyMetadata(null, OnChanged));
+            "ItemsSource", typeof(IEnumerable), typeof(LineSeries));
         public static readonly DependencyProperty TitleProperty = DependencyProperty.Register(
-            "Title", typeof(string), typeof(LineSeries), new PropertyMetadata(null, OnChanged));
-
-        static LineSeries()
-        {
-            VisibilityProperty.OverrideMetadata(typeof(LineSeries), new PropertyMetadata(Visibility.Visible, OnChanged));
-        }
-
-        internal event System.Action Changed;
+            "Title", typeof(string), typeof(LineSeries));
 
         public IEnumerable ItemsSource
         {
@@ -78,16 +61,6 @@ namespace OxyPlot.Wpf
             get => (string)GetValue(TitleProperty);
             set => SetValue(TitleProperty, value);
         }
-
-        private static void OnChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
-        {
-            var series = (LineSeries)d;
-            if (e.OldValue is INotifyCollectionChanged oldPoints) oldPoints.CollectionChanged -= series.OnPointsChanged;
-            if (e.NewValue is INotifyCollectionChanged newPoints) newPoints.CollectionChanged += series.OnPointsChanged;
-            series.Changed?.Invoke();
-        }
-
-        private void OnPointsChanged(object sender, NotifyCollectionChangedEventArgs e) => Changed?.Invoke();
     }
 
     public class Axis : FrameworkElement
