@@ -39,7 +39,6 @@ namespace SMLoggerFree.Data
             set { Set(ref _deviceModBusCollection, value); }
         }
 
-        public List<ModBusParameter> parameters { get; set; } = new List<ModBusParameter>();
         public string _logFileName { get; set; } = "Log1";
         [XmlIgnore]
         private string _name;
@@ -127,11 +126,14 @@ namespace SMLoggerFree.Data
             {
                 _deviceType = value;
                 OnPropertyChanged("deviceType");
-                // Setting the type, including during XML loading, reloads the parameter set for
-                // that type.
+                // Setting the type reloads the parameter set for that type. A saved file holds the
+                // type before the parameters, so while it loads the list is still empty and stays
+                // empty; the saved parameters are read after it.
                 ChangeBaseDeviceSettings();
             }
         }
+
+        public List<ModBusParameter> parameters { get; set; } = new List<ModBusParameter>();
 
         [XmlIgnore]
         private string _deviceIp;
