@@ -95,22 +95,22 @@ namespace SMLoggerFree.ViewModels
         }
 
         /// <summary>
-        /// Converts a widget position into a position inside one device's parameter list by
-        /// subtracting whole devices' parameter counts. The result is one less than the reduced
-        /// position, because each device starts with an extra header widget (see showWidgets).
+        /// Converts a widget position into a position inside one device's parameter list. While
+        /// both positions lie past a device's tiles, each level takes that device's tiles (its
+        /// parameters and its inc header tiles) off both positions and returns what the next level
+        /// finds. The result is one less than the position left, because each device starts with
+        /// a header widget (see showWidgets).
         /// </summary>
         public int GetIndex(int newIndex, int paramsCount, int oldIndex, int inc) {
             if (oldIndex > paramsCount && newIndex > paramsCount)
             {
-                inc += 1;
-                oldIndex -= paramsCount;
-                newIndex = ( newIndex - paramsCount ) - inc;
-                GetIndex(newIndex, paramsCount, oldIndex, inc);
+                oldIndex -= paramsCount + inc;
+                newIndex -= paramsCount + inc;
+                return GetIndex(newIndex, paramsCount, oldIndex, inc);
             } else {
                 newIndex -= 1;
                 return newIndex;
             }
-            return newIndex;
         }
         #endregion
 
