@@ -44,6 +44,8 @@ namespace SMLoggerFree.Connection
         static ComPortCommunication()
         {
             currentSerialPort = new SerialPort();
+            // One handler for the one shared port: the data goes to the instance from getInstance.
+            currentSerialPort.DataReceived += (sender, e) => instance?.CurrentSerialPort_DataReceived(sender, e);
         }
 
         /// <summary>
@@ -102,6 +104,10 @@ namespace SMLoggerFree.Connection
                 }
                 Thread.Sleep(receiveTimeout);
             }
+            else
+            {
+                return "ERROR";
+            }
             return lastRecivedData;
         }
 
@@ -130,7 +136,6 @@ namespace SMLoggerFree.Connection
 
             currentSerialPort.ReadTimeout = timeout;
             currentSerialPort.WriteTimeout = timeout;
-            currentSerialPort.DataReceived += CurrentSerialPort_DataReceived;
             try
             {
                 currentSerialPort.Open();
