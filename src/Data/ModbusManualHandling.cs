@@ -42,7 +42,7 @@ namespace SMLoggerFree.Data
             package[11] = _fileNumber[0];
             package[12] = _fileNumber[1];
 
-            byte[] _recordNumber = BitConverter.GetBytes((short)IPAddress.HostToNetworkOrder(10000));
+            byte[] _recordNumber = BitConverter.GetBytes((IPAddress.HostToNetworkOrder((short)(recordNumber))));
             package[13] = _recordNumber[0];
             package[14] = _recordNumber[1];
 

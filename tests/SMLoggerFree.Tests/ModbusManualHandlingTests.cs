@@ -17,5 +17,13 @@ namespace SMLoggerFree.Tests
             Assert.Equal((byte)crc, frame[10]);
             Assert.Equal((byte)(crc >> 8), frame[11]);
         }
+
+        [Fact]
+        public void ReadFileTcpHeaderAsksForTheGivenRecord()
+        {
+            byte[] header = ModbusManualHandling.CreateReadFileHeaderTCP(1, 1, 7, 0x08, 0x0105, 9);
+
+            Assert.Equal(new byte[] { 0x00, 0x08, 0x01, 0x05, 0x00, 0x09 }, header.Skip(11).ToArray());
+        }
     }
 }
