@@ -93,7 +93,7 @@ namespace SMLoggerFree.Data
             set
             {
                 _defaultParametersPath = value;
-                NotifyPropertyChanged("DefaultParameters");
+                NotifyPropertyChanged("DefaultParametersPath");
             }
         }
         public string lastFileName
@@ -233,8 +233,9 @@ namespace SMLoggerFree.Data
             }
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
-            // Every property change rewrites the whole file.
-            SaveSettings();
+            // Every property change rewrites the whole file. LastError is not saved, and a failed
+            // save sets it, so it does not save again.
+            if (propertyName != "LastError") SaveSettings();
         }
         #endregion
         public Settings LoadSettings()
@@ -243,18 +244,19 @@ namespace SMLoggerFree.Data
             {
                 IsSettingsLoading = true;
                 XmlSerializer serializer = new XmlSerializer(typeof(Settings));
-                FileStream fs = new FileStream(FullFileName, FileMode.Open);
-                var streamResult = (Settings)serializer.Deserialize(fs);
-                fs.Close();
+                Settings streamResult;
+                using (FileStream fs = new FileStream(FullFileName, FileMode.Open))
+                {
+                    streamResult = (Settings)serializer.Deserialize(fs);
+                }
                 IsSettingsLoading = false;
                 return streamResult;
             }
             catch
             {
-                // Raises no event and saves nothing, because IsSettingsLoading is still true here.
-                // The returned defaults keep the flag true until Instance clears it.
-                LastError = "Ошибка загрузки файла настроек";
-                return new Settings();              
+                // The error goes on the returned defaults. Their IsSettingsLoading is still true, so
+                // it raises no event and saves nothing; the flag stays true until Instance clears it.
+                return new Settings { LastError = "Ошибка загрузки файла настроек" };
             }
         }
         public Encoding getFileEncoding()
