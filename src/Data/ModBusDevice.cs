@@ -66,7 +66,7 @@ namespace SMLoggerFree.Data
                 OnPropertyChanged("SelectedConnectionType");
                 OnPropertyChanged2("ComConnectionRequired");
                 OnPropertyChanged2("EthConnectionRequired");
-                OnPropertyChanged2("WifiConnectionRequired");
+                OnPropertyChanged2("GsmConnectionRequired");
             }
         }
 
@@ -622,6 +622,7 @@ namespace SMLoggerFree.Data
             }
             catch (System.Exception e)
             {
+                LastErrorText = e.Message;
             }
             finally
             {
@@ -1014,8 +1015,9 @@ namespace SMLoggerFree.Data
                 LastErrorText = "Ошибка чтения данных при запуске";
                 if (GsmConnectionRequired)
                 {
-                    server.Stop();
-                    stream.Close();
+                    server?.Stop();
+                    stream?.Close();
+                    stream = null;
                 }
                 isConnected = false;
                 connectionStatus = ModBusDeviceConnectionStatuses.Disconnected;
@@ -1277,6 +1279,8 @@ namespace SMLoggerFree.Data
             serialPort.BaudRate = boudRate;
             serialPort.StopBits = StopBits.One;
             serialPort.DataBits = 8;
+            // A device that does not answer ends the read after this time instead of blocking it.
+            serialPort.ReadTimeout = 500;
             serialPort.Open();
         }
 
@@ -1389,6 +1393,7 @@ namespace SMLoggerFree.Data
                     report.FirstValue = "Некорректное значение";
                     report.SecondValue = "Некорректное значение";
                     report.ThirdValue = "Некорректное значение";
+                    return report;
                 }
 
                 if(Convert.ToDouble(report.FirstValue) == 0  &&  Convert.ToDouble(report.SecondValue) == 0  &&  Convert.ToDouble(report.ThirdValue) == 0  )
@@ -1442,7 +1447,7 @@ namespace SMLoggerFree.Data
         /// <summary>
         /// Reads the ten records 0..9 of the selected report type. The COM and TCP paths first
         /// release the shared polling connection and open their own link for the transfer. That
-        /// link is closed afterwards.
+        /// link is closed afterwards, and the COM path opens the polling connection again.
         /// </summary>
         public void ReadReportEventManually(CommonConfig config)
         {
@@ -1482,6 +1487,8 @@ namespace SMLoggerFree.Data
                             {
                                 if (serialPort.IsOpen)
                                     serialPort.Close();
+                                // Opens the polling connection again.
+                                instance.connections[time].Connect();
                             }                        
                 }
                 else if (EthConnectionRequired)
@@ -1489,7 +1496,10 @@ namespace SMLoggerFree.Data
                             LastErrorText = "Начат сбор данных по журналу событий";
                             try
                             {
-                                ClearTable(config);
+                                Application.Current.Dispatcher.Invoke(() =>
+                                {
+                                    ClearTable(config);
+                                });
                                 time = deviceIp;
                                 ethClient.DisConnect();
                                 clientTcp = new TcpClient();
@@ -1517,7 +1527,7 @@ namespace SMLoggerFree.Data
                             }
                     finally
                     {
-                        if (clientTcp.Connected)
+                        if (clientTcp != null)
                         {
                             if (streamTcp != null)
                             {
@@ -1563,7 +1573,8 @@ namespace SMLoggerFree.Data
 
         /// <summary>
         /// Writes one register with function 6. It goes through every transport flag that is set,
-        /// and errors on COM and TCP are swallowed. The TCP client reconnects before each write.
+        /// and an error on COM or TCP goes to LastErrorText. The TCP client reconnects before each
+        /// write.
         /// </summary>
         public void WriteSingleReg6(int startAddress, int value, bool eth, bool com)
         {
@@ -1586,7 +1597,7 @@ namespace SMLoggerFree.Data
                     }
                     catch (System.Exception e)
                     {
-
+                        LastErrorText = e.Message;
                     }
                 }
 
@@ -1604,7 +1615,7 @@ namespace SMLoggerFree.Data
                     }
                     catch (System.Exception e)
                     {
-
+                        LastErrorText = e.Message;
                     }
                 }
 
@@ -1854,9 +1865,9 @@ namespace SMLoggerFree.Data
             List<int> currList = new List<int>();
             foreach (var adr in allAdresses)
             {
-                // A prevVal of 0 marks the first address. A repeated address from overlapping
+                // An empty run takes the first address. A repeated address from overlapping
                 // parameters differs by 0, not 1, so it starts a new run.
-                if (prevVal == 0) {
+                if (currList.Count == 0) {
                     currList.Add(adr);
                 }
                 else

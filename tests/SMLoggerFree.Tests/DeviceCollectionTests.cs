@@ -83,6 +83,15 @@ namespace SMLoggerFree.Tests
         }
 
         [Fact]
+        public void AGsmDeviceWhoseSetupFailsIsLeftDisconnected()
+        {
+            var device = new ModBusDevice { name = "Устройство 1", SelectedConnectionType = "GSM" };
+
+            Assert.False(device.Connect(null, new CommonConfig()));
+            Assert.Equal(ModBusDeviceConnectionStatuses.Disconnected, device.connectionStatus);
+        }
+
+        [Fact]
         public void ReadingLimitsFillsTheFieldsInTenths()
         {
             using (DeviceStandIn standIn = StartDevice())
