@@ -198,7 +198,7 @@ namespace SMLoggerFree.Data
 			}
 			set
 			{
-				selectedReportOverVoltage = value;
+				selectedReportLowPower = value;
 				OnPropertyChanged();
 			}
 		}

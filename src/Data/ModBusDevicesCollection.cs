@@ -196,7 +196,9 @@ namespace SMLoggerFree.Data
                 {
                     // If GetLocalIp returns an empty string, Parse throws, and the catch reports
                     // failure.
-                    IPAddress iP = IPAddress.Parse(GetLocalIp());
+                    gsmIp = GetLocalIp();
+                    connections[gsmPort.ToString()].IPAddress = gsmIp;
+                    IPAddress iP = IPAddress.Parse(gsmIp);
                     server = new TcpListener(iP, gsmPort);
                     server.Start();
                     recievedClient = new TcpClient();
