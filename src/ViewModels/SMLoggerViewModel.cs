@@ -147,6 +147,7 @@ namespace SMLoggerFree.ViewModels
             }
 
             private string lineFormatted;
+            private readonly object lineFormattedLock = new object();
             public string LineFormatted {
                 get {
                     return lineFormatted;
@@ -162,8 +163,10 @@ namespace SMLoggerFree.ViewModels
             /// <param name="val">Текст сообщения о событии</param>
             public void LogToLogPanel(string val) {
                 // Each message is appended with a time stamp. The text only grows, and the whole
-                // string is raised to the view on every call.
-                LineFormatted = LineFormatted + "["+DateTime.Now.ToLongTimeString()+"]   " + val + "\r\n";
+                // string is raised to the view on every call. Devices and the collection task log
+                // from their own threads, so one append at a time.
+                lock (lineFormattedLock)
+                    LineFormatted = LineFormatted + "["+DateTime.Now.ToLongTimeString()+"]   " + val + "\r\n";
             }
             #endregion
         #endregion
@@ -309,9 +312,10 @@ namespace SMLoggerFree.ViewModels
 
         #region Методы команд: методы перемещения устройств вверх и вниз
         /// <summary>
-        /// Adds a device named after the last device's number plus one. The number comes from the
-        /// last character only: "Устройство 4" gives 5, and "Устройство 12" gives 3. On an empty
-        /// list the lookup throws and the default 1 is used.
+        /// Adds a device named after the last device's number plus one. The number is the digits at
+        /// the end of its name: "Устройство 4" gives 5, and "Устройство 12" gives 13; a name that
+        /// ends in no digit gives its last character's code less '0', plus one. On an empty list
+        /// the lookup throws and the default 1 is used.
         /// </summary>
         public void AddDevice() {
             string defSettings = Settings.Instance.DefaultParametersPath;
@@ -321,20 +325,24 @@ namespace SMLoggerFree.ViewModels
             try {
                 string lastname = DeviceCollection.devices[DeviceCollection.devices.Count - 1].name;
                 char idx = lastname[lastname.Length - 1];
-                int id = idx - '0';
+                string digits = new string(lastname.Reverse().TakeWhile(char.IsDigit).Reverse().ToArray());
+                int id = digits != "" ? Convert.ToInt32(digits) : idx - '0';
                 name = Convert.ToInt32(id) + 1;
             } catch { }
 
             // Each new device gets parameters from the default parameters file chosen in the "Файл"
             // menu, or from basic_config.xml next to the executable when none is chosen. If that
-            // file is missing or unreadable, the device is added with no parameters.
+            // file is missing or unreadable, the device is added with no parameters and the log
+            // panel says so.
             try {
                 XmlSerializer serializer = new XmlSerializer(typeof(List<ModBusParameter>));
                 string path = string.IsNullOrEmpty(defSettings) ? AppDomain.CurrentDomain.BaseDirectory + "\\basic_config.xml" : defSettings;
                 using (FileStream settingsFile = new FileStream(path, FileMode.Open)) {
                     parameters = (List<ModBusParameter>)serializer.Deserialize(settingsFile);
                 }
-            } catch (Exception) { }
+            } catch (Exception) {
+                LogToLogPanel("Ошибка при загрузке параметров по умолчанию!");
+            }
 
 
             DeviceCollection.devices.Add(new ModBusDevice {
@@ -401,13 +409,13 @@ namespace SMLoggerFree.ViewModels
         /// <summary>
         /// Метод реализующий функциональность команды EditParameters
         /// </summary>
-        private void EditParameters()
+        private async void EditParameters()
         {
-            // Collection is toggled off first so parameters are not changed while devices are
-            // reading them.
+            // Collection is toggled off, and the stop awaited, first so parameters are not changed
+            // while devices are reading them.
             if (isDataCollecting)
             {
-                mnuStartStopCollectData_Click();
+                await mnuStartStopCollectData_Click();
             }
             try
             {
@@ -530,12 +538,12 @@ namespace SMLoggerFree.ViewModels
                 MessageBox.Show("Произошла ошибка при открытии файла. Проверьте правильноть выбора и попробуйте снова!", "Ошибка открытия файла", MessageBoxButton.OK);
             }
         }
-        public void OpenFile()
+        public async void OpenFile()
         {
             // Если сбор данных запущен, он останавливается
             if (isDataCollecting)
             {
-                mnuStartStopCollectData_Click();
+                await mnuStartStopCollectData_Click();
             }
 
             // создаем новый диалог открытия файла
@@ -576,18 +584,18 @@ namespace SMLoggerFree.ViewModels
             try
             {
                 XmlSerializer deSer = new XmlSerializer(typeof(List<ModBusDevice>));
-                FileStream file = new FileStream(filePath, FileMode.Open);
+                using (FileStream file = new FileStream(filePath, FileMode.Open)) {
 
-                DeviceCollection.devices.Clear();
+                    DeviceCollection.devices.Clear();
 
-                //Наименование параметра может принимать значение null, например если загружаемый файл был создан в более старой версии программы.
-                foreach (ModBusDevice device in (List<ModBusDevice>)deSer.Deserialize(file)) {
-                    DeviceCollection.devices.Add(device);
+                    //Наименование параметра может принимать значение null, например если загружаемый файл был создан в более старой версии программы.
+                    foreach (ModBusDevice device in (List<ModBusDevice>)deSer.Deserialize(file)) {
+                        DeviceCollection.devices.Add(device);
+                    }
+                    // Remembered only after every device has loaded, so LoadFileOnStart reopens this
+                    // file next time.
+                    Settings.Instance.lastFileName = filePath;
                 }
-                // Remembered only after every device has loaded, so LoadFileOnStart reopens this
-                // file next time.
-                Settings.Instance.lastFileName = filePath;
-                file.Close();
             } catch (Exception) {
                 LogToLogPanel("Ошибка при загрузке настроек!");
             }
@@ -664,8 +672,8 @@ namespace SMLoggerFree.ViewModels
         public RelayCommand CollectDataCommand {
             get {
                 return collectDataCommand ??
-                    (collectDataCommand = new RelayCommand(obj => {
-                        mnuStartStopCollectData_Click();
+                    (collectDataCommand = new RelayCommand(async obj => {
+                        await mnuStartStopCollectData_Click();
                     }));
             }
         }
@@ -704,7 +712,7 @@ namespace SMLoggerFree.ViewModels
         /// <summary>
         /// Стартует и останавливает сбор данных
         /// </summary>
-        private async void mnuStartStopCollectData_Click()
+        private async Task mnuStartStopCollectData_Click()
         {
             await Task.Run(() =>
            {
@@ -1220,14 +1228,15 @@ namespace SMLoggerFree.ViewModels
         }
 
         /// <summary>
-        /// Fills the parameter choices for the device selected by name. With no match, device is
-        /// null and the loop throws on the UI thread.
+        /// Fills the parameter choices for the device selected by name. With no match, the choices
+        /// stay empty.
         /// </summary>
         public void GetParametersInformation() {
             Application.Current.Dispatcher.Invoke(new Action(() => {
                 DeviceParameters.Clear();
 
                 ModBusDevice device = DeviceCollection.devices.FirstOrDefault(x => x.name == SelectedDevice);
+                if (device == null) return;
 
                 foreach (ModBusParameter parameter in device.parameters) {
                     if (!DeviceParameters.Contains(parameter.name)) {
@@ -1370,9 +1379,7 @@ namespace SMLoggerFree.ViewModels
             get { return сhartValuesDataFile; }
             set {
                 сhartValuesDataFile = value;
-
-                // This raises the notification for ChartValuesData, not ChartValuesDataFile.
-                OnPropertyChanged("ChartValuesData");
+                OnPropertyChanged("ChartValuesDataFile");
             }
         }
 
@@ -1985,15 +1992,15 @@ namespace SMLoggerFree.ViewModels
 
         /// <summary>
         /// Maps dictionary entries to the three first-chart series by position, not by key. All
-        /// three are reset first, so a series with no data clears its old line. Position 0 must
-        /// hold at least one point, since its first element becomes the chart's minimum.
+        /// three are reset first, so a series with no data clears its old line. The first point of
+        /// the first series that has points becomes the chart's minimum.
         /// </summary>
         public void TraceDataFromFileNew(List<MeasureModel> data, Dictionary<int, List<DataPoint>> points) {
             DataPoints = Enumerable.Empty<DataPoint>();
             DataPointsSecond = Enumerable.Empty<DataPoint>();
             DataPointsThird = Enumerable.Empty<DataPoint>();
 
-            MinValueForFile = points.Values.ElementAt(0)[0];
+            MinValueForFile = points.Values.First(series => series.Count != 0)[0];
 
             if (points.Values.ElementAt(0).Count != 0)
                 DataPoints = points.Values.ElementAt(0);
@@ -2018,7 +2025,7 @@ namespace SMLoggerFree.ViewModels
             DataPointsFive = Enumerable.Empty<DataPoint>();
             DataPointsSix = Enumerable.Empty<DataPoint>();
 
-            MinValueForFileSecond = points.Values.ElementAt(0)[0];
+            MinValueForFileSecond = points.Values.First(series => series.Count != 0)[0];
 
             if (points.Values.ElementAt(0).Count != 0)
                 DataPointsFour = points.Values.ElementAt(0);
