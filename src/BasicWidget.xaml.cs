@@ -194,6 +194,7 @@ namespace SMLoggerFree
                 // an orange tile white once its delay ends.
                 await Task.Delay(Convert.ToInt32(parameter.delayTime) * 1000);
                 dpComponent.Background = Brushes.White;
+                lblParameterValue.ClearValue(FontSizeProperty);
             }
         }
 

@@ -17,8 +17,6 @@ namespace SMLoggerFree.Converters
             List<byte> list = new List<byte>();
             for (int i = 0; i < input.Length; i++)
             {
-                if (input[i] < 0)
-                    input[i] = Math.Abs(input[i]);
                 byte[] bytes = BitConverter.GetBytes((ushort)input[i]);
                 if (BitConverter.IsLittleEndian)
                     Array.Reverse(bytes);
@@ -34,7 +32,7 @@ namespace SMLoggerFree.Converters
         public static float fromIntArrayToFloat(int[] input, int startReadingFrom = 0)
         {
             // HighLow treats the first register as the high word of the float.
-            var s = ModbusClient.ConvertRegistersToFloat(input, ModbusClient.RegisterOrder.HighLow);
+            var s = ModbusClient.ConvertRegistersToFloat(new[] { input[startReadingFrom], input[startReadingFrom + 1] }, ModbusClient.RegisterOrder.HighLow);
             return s;
         }
         public static int fromIntArrayToInt(int[] input, int startReadingFrom = 0)
@@ -44,7 +42,7 @@ namespace SMLoggerFree.Converters
         }
         public static long fromIntArrayToLong(int[] input, int startReadingFrom = 0)
         {
-            var s = ModbusClient.ConvertRegistersToLong(input, ModbusClient.RegisterOrder.HighLow);
+            var s = ModbusClient.ConvertRegistersToLong(new[] { input[startReadingFrom], input[startReadingFrom + 1] }, ModbusClient.RegisterOrder.HighLow);
             return s;
         }
         /// <summary>
