@@ -1083,11 +1083,11 @@ namespace SMLoggerFree.ViewModels
 
         private int _trend;
 
-        private ChartValues<MeasureModel> сhartValuesData { get; set; }
+        private ChartValues<MeasureModel> chartValuesData { get; set; }
         public ChartValues<MeasureModel> ChartValuesData {
-            get { return сhartValuesData; }
+            get { return chartValuesData; }
             set {
-                сhartValuesData = value;
+                chartValuesData = value;
 
                 OnPropertyChanged("ChartValuesData");
             }
@@ -1374,11 +1374,11 @@ namespace SMLoggerFree.ViewModels
             set => Set(ref _labelOnChartFile, value);
         }
 
-        private ChartValues<MeasureModel> сhartValuesDataFile { get; set; }
+        private ChartValues<MeasureModel> chartValuesDataFile { get; set; }
         public ChartValues<MeasureModel> ChartValuesDataFile {
-            get { return сhartValuesDataFile; }
+            get { return chartValuesDataFile; }
             set {
-                сhartValuesDataFile = value;
+                chartValuesDataFile = value;
                 OnPropertyChanged("ChartValuesDataFile");
             }
         }
