@@ -388,11 +388,9 @@ namespace SMLoggerFree.Data
         {
             get
             {
-                var array = new string[] {
+                return new string[] {
                     "COM", "TCP", "GSM"
-                };
-                var list = array.ToList(); 
-                return list;
+                }.ToList();
             }
         }
 
@@ -588,13 +586,13 @@ namespace SMLoggerFree.Data
                     
                     foreach (int item in config.limitsAddresses)
                     {
-                        string item2 =  ValuesConverter.fromIntArrayToInt(device.read(item, 1, device.GsmConnectionRequired, device.EthConnectionRequired, device.ComConnectionRequired).Item1, 0).ToString();
+                        string limitValue =  ValuesConverter.fromIntArrayToInt(device.read(item, 1, device.GsmConnectionRequired, device.EthConnectionRequired, device.ComConnectionRequired).Item1, 0).ToString();
                         // A raw zero is kept as "0" rather than divided.
-                        if(!(Convert.ToDouble(item2) == 0))
+                        if(!(Convert.ToDouble(limitValue) == 0))
                         {
-                            item2 = (Convert.ToDouble(item2)/10).ToString();
+                            limitValue = (Convert.ToDouble(limitValue)/10).ToString();
                         }
-                        list.Add(item2);
+                        list.Add(limitValue);
 
                     }
 
@@ -648,12 +646,7 @@ namespace SMLoggerFree.Data
 
         public void UpdateFileName()
         {
-            var time = logFileName;
-            var time2 = "_";
-            var time1 = DateTime.Now;
-            time1 = time1.Date;
-            var time3 = time + time2 + time1.ToString("yyyyMMdd") + ".csv";
-            Filename = time3;
+            Filename = logFileName + "_" + DateTime.Now.Date.ToString("yyyyMMdd") + ".csv";
         }
 
         /// <summary>
@@ -664,12 +657,8 @@ namespace SMLoggerFree.Data
         /// </summary>
         public bool CheckUpdateFileName(string path)
         {
-            var time = logFileName;
-            var time2 = "_";
-            var time1 = DateTime.Now;
-            time1 = time1.Date;
-            var time3 = time + time2 + time1.ToString("yyyyMMdd") + ".csv";
-            if (Filename == time3)
+            var todaysFileName = logFileName + "_" + DateTime.Now.Date.ToString("yyyyMMdd") + ".csv";
+            if (Filename == todaysFileName)
             {
                 if (File.Exists(path + "\\" + Filename))
                 {
@@ -679,7 +668,7 @@ namespace SMLoggerFree.Data
             }
             else
             {
-                Filename = time3;
+                Filename = todaysFileName;
                 if (!File.Exists(path + "\\" + Filename))
                 {
                     CsvExist = false;
@@ -1359,8 +1348,7 @@ namespace SMLoggerFree.Data
         private string ByteToStrValue(byte[] income)
         {
             var array = ConvertFromByteToInt(income);
-            var str = (Convert.ToDouble(array[0])/10).ToString();
-            return str;
+            return (Convert.ToDouble(array[0])/10).ToString();
         }
 
         /// <summary>
@@ -1451,7 +1439,7 @@ namespace SMLoggerFree.Data
         /// </summary>
         public void ReadReportEventManually(CommonConfig config)
         {
-            var time ="";
+            var connectionKey ="";
             if (isConnected)
             {
                 if (ComConnectionRequired)
@@ -1463,11 +1451,11 @@ namespace SMLoggerFree.Data
                                 {
                                     ClearTable(config);
                                 });
-                                time = comPortName;
+                                connectionKey = comPortName;
                                 // Closes the EasyModbus connection so that this method can open
                                 // the same serial port directly.
-                                instance.connections[time].Disconnect();
-                                SetUpSerialPort(time);
+                                instance.connections[connectionKey].Disconnect();
+                                SetUpSerialPort(connectionKey);
                                 for (int y = 0; y <= 9; y++)
                                 {
                                     Thread.Sleep(100);
@@ -1488,7 +1476,7 @@ namespace SMLoggerFree.Data
                                 if (serialPort.IsOpen)
                                     serialPort.Close();
                                 // Opens the polling connection again.
-                                instance.connections[time].Connect();
+                                instance.connections[connectionKey].Connect();
                             }                        
                 }
                 else if (EthConnectionRequired)
@@ -1500,7 +1488,7 @@ namespace SMLoggerFree.Data
                                 {
                                     ClearTable(config);
                                 });
-                                time = deviceIp;
+                                connectionKey = deviceIp;
                                 ethClient.DisConnect();
                                 clientTcp = new TcpClient();
                                 clientTcp.Connect(deviceIp, devicePort);
@@ -1578,7 +1566,7 @@ namespace SMLoggerFree.Data
         /// </summary>
         public void WriteSingleReg6(int startAddress, int value, bool eth, bool com)
         {
-            var time = "";
+            var connectionKey = "";
 
             if (isConnected)
             {
@@ -1587,12 +1575,12 @@ namespace SMLoggerFree.Data
                 {
                     try
                     {
-                        time = comPortName;
-                        if (time != "")
+                        connectionKey = comPortName;
+                        if (connectionKey != "")
                         {
-                            instance.connections[time].UnitIdentifier = slaveId;
-                            instance.connections[time].Port = devicePort;
-                            instance.connections[time].WriteSingleRegister(startAddress, value);
+                            instance.connections[connectionKey].UnitIdentifier = slaveId;
+                            instance.connections[connectionKey].Port = devicePort;
+                            instance.connections[connectionKey].WriteSingleRegister(startAddress, value);
                         }
                     }
                     catch (System.Exception e)
@@ -1605,8 +1593,8 @@ namespace SMLoggerFree.Data
                 {
                     try
                     {
-                        time = deviceIp;
-                        if (time != "")
+                        connectionKey = deviceIp;
+                        if (connectionKey != "")
                         {
                             ethClient.DisConnect();
                             ethClient.Connect(deviceIp, devicePort);
@@ -1621,7 +1609,7 @@ namespace SMLoggerFree.Data
 
                 if (GsmConnectionRequired)
                 {
-                    time = devicePortGsm.ToString();
+                    connectionKey = devicePortGsm.ToString();
 
                         try
                         {
@@ -1685,7 +1673,7 @@ namespace SMLoggerFree.Data
             byte[] CRC = new byte[2];
 
             ushort CRCFull = 0xFFFF;
-            ushort CRCHigh = 0xA001;
+            ushort CRCPolynomial = 0xA001;
 
             int i;
 
@@ -1698,7 +1686,7 @@ namespace SMLoggerFree.Data
                     if ((ushort)(CRCFull & 0x0001) == 1)
                     {
                         CRCFull >>= 1;
-                        CRCFull ^= CRCHigh;
+                        CRCFull ^= CRCPolynomial;
                     }
                     else
                         CRCFull >>= 1;
@@ -1723,9 +1711,9 @@ namespace SMLoggerFree.Data
             stream.Write(data, 0, data.Length);
             int readedLen = stream.Read(response, 0, response.Length);
             stream.Flush();
-            byte[] resultArray3 = new byte[readedLen];
-            Array.Copy(response, resultArray3, resultArray3.Length);
-            var list = resultArray3.ToList();
+            byte[] received = new byte[readedLen];
+            Array.Copy(response, received, received.Length);
+            var list = received.ToList();
             for (int k = 0; k < 3; k++) { list.RemoveAt(0); }
             list.RemoveAt(list.Count - 1);
             list.RemoveAt(list.Count - 1);
@@ -1750,7 +1738,7 @@ namespace SMLoggerFree.Data
             {
                 int[] convertedValues = new int[quantity];
 
-                string time = "";
+                string connectionKey = "";
                 if (isConnected)
                 {
                     try
@@ -1758,8 +1746,8 @@ namespace SMLoggerFree.Data
                         if(eth){
                             if (!(WriteLimitsForReport && ReadLimitsForReport && IsReportNeeded))
                             {
-                                time = deviceIp;
-                                if (time != "")
+                                connectionKey = deviceIp;
+                                if (connectionKey != "")
                                 {
                                     ethClient.DisConnect();
                                     ethClient.Connect(deviceIp, devicePort);
@@ -1774,8 +1762,8 @@ namespace SMLoggerFree.Data
                         {
                             if (!(WriteLimitsForReport && ReadLimitsForReport && IsReportNeeded))
                             {
-                                time = devicePortGsm.ToString();
-                                if (time != "")
+                                connectionKey = devicePortGsm.ToString();
+                                if (connectionKey != "")
                                 {
                                     if (stream == null)
                                     {
@@ -1792,11 +1780,11 @@ namespace SMLoggerFree.Data
                         {
                             if (!(WriteLimitsForReport && ReadLimitsForReport && IsReportNeeded))
                             {
-                                time = comPortName;
-                                if (time != "")
+                                connectionKey = comPortName;
+                                if (connectionKey != "")
                                 {
-                                    instance.connections[time].UnitIdentifier = slaveId;
-                                    convertedValues = instance.connections[time].ReadHoldingRegisters(startAddress, quantity);
+                                    instance.connections[connectionKey].UnitIdentifier = slaveId;
+                                    convertedValues = instance.connections[connectionKey].ReadHoldingRegisters(startAddress, quantity);
                                     return (convertedValues,true);
                                 }
 
@@ -1818,7 +1806,7 @@ namespace SMLoggerFree.Data
                             }
                             LastErrorText = "Ошибка чтения данных c устройства";
                             System.Console.WriteLine(e.Message);
-                            isConnected = instance.connections[time].Connected;
+                            isConnected = instance.connections[connectionKey].Connected;
                             if (reconnectFailures <= maxReadErrors)
                             {
                                 
