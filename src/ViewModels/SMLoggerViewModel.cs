@@ -327,7 +327,7 @@ namespace SMLoggerFree.ViewModels
                 char idx = lastname[lastname.Length - 1];
                 string digits = new string(lastname.Reverse().TakeWhile(char.IsDigit).Reverse().ToArray());
                 int id = digits != "" ? Convert.ToInt32(digits) : idx - '0';
-                name = Convert.ToInt32(id) + 1;
+                name = id + 1;
             } catch { }
 
             // Each new device gets parameters from the default parameters file chosen in the "Файл"
@@ -1198,8 +1198,7 @@ namespace SMLoggerFree.ViewModels
                     // sees the old one as active.
                     IsTraceActive = false;
                 });
-            } catch (Exception e) {
-                string str = e.Message;
+            } catch (Exception) {
                 MessageBox.Show("Произошла ошибка при создании графика трансляции!", "Ошибка");
             }
         }
@@ -1730,22 +1729,21 @@ namespace SMLoggerFree.ViewModels
                                     // Fallback for rows stamped only to the minute, e.g.
                                     // "05.03.2021 14:07". If this parse also fails, the exception
                                     // leaves the whole task and the read-error message is shown.
-                                    double num = DateTimeAxis.ToDouble(
+                                    double rowTime = DateTimeAxis.ToDouble(
                                                 DateTime.ParseExact(
                                                     splited[0],
                                                     "dd.MM.yyyy HH:mm",
                                                     CultureInfo.InvariantCulture));
                                     if (empty != 0) {
-                                        DataPoint were = kvp.Value[empty - 1];
                                         // With minute stamps many rows share the same X. Only a
                                         // row strictly later than the last added point is kept, so
                                         // each minute contributes its first row only. For example,
                                         // three rows at 14:07 give one point.
-                                        if (num != kvp.Value[empty - 1].X && num > kvp.Value[empty - 1].X) {
+                                        if (rowTime != kvp.Value[empty - 1].X && rowTime > kvp.Value[empty - 1].X) {
 
                                             kvp.Value.Add(
                                                 new DataPoint(
-                                                    num,
+                                                    rowTime,
                                                     Convert.ToDouble(
                                                         splited[kvp.Key]
                                                     )
@@ -1758,7 +1756,7 @@ namespace SMLoggerFree.ViewModels
                                         // is nothing earlier to compare against.
                                         kvp.Value.Add(
                                                 new DataPoint(
-                                                    num,
+                                                    rowTime,
                                                     Convert.ToDouble(
                                                         splited[kvp.Key]
                                                     )
@@ -1869,18 +1867,17 @@ namespace SMLoggerFree.ViewModels
                                     );
                                     empty++;
                                 } catch (Exception) {
-                                    double num = DateTimeAxis.ToDouble(
+                                    double rowTime = DateTimeAxis.ToDouble(
                                                 DateTime.ParseExact(
                                                     splited[0],
                                                     "dd.MM.yyyy HH:mm",
                                                     CultureInfo.InvariantCulture));
                                     if (empty != 0) {
-                                        DataPoint were = kvp.Value[empty - 1];
-                                        if (num != kvp.Value[empty - 1].X && num > kvp.Value[empty - 1].X) {
+                                        if (rowTime != kvp.Value[empty - 1].X && rowTime > kvp.Value[empty - 1].X) {
 
                                             kvp.Value.Add(
                                                 new DataPoint(
-                                                    num,
+                                                    rowTime,
                                                     Convert.ToDouble(
                                                         splited[kvp.Key]
                                                     )
@@ -1891,7 +1888,7 @@ namespace SMLoggerFree.ViewModels
                                     } else {
                                         kvp.Value.Add(
                                                 new DataPoint(
-                                                    num,
+                                                    rowTime,
                                                     Convert.ToDouble(
                                                         splited[kvp.Key]
                                                     )
