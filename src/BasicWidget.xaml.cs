@@ -216,7 +216,7 @@ namespace SMLoggerFree
                 T oldValue = propertyFiled;
                 propertyFiled = newValue;
                 OnPropertyChanged(propertyName);
-                OnPropertyChanged(propertyName, (object)oldValue, (object)newValue);
+                OnPropertyChanged(propertyName, oldValue, newValue);
             }
         }
 

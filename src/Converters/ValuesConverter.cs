@@ -20,30 +20,28 @@ namespace SMLoggerFree.Converters
                 byte[] bytes = BitConverter.GetBytes((ushort)input[i]);
                 if (BitConverter.IsLittleEndian)
                     Array.Reverse(bytes);
-                list.AddRange((IEnumerable<byte>)bytes);
+                list.AddRange(bytes);
             }
             byte[] array = list.ToArray();
             if (BitConverter.IsLittleEndian)
             {
-                Array.Reverse((Array)array);
+                Array.Reverse(array);
             }
             return array;
         }
         public static float fromIntArrayToFloat(int[] input, int startReadingFrom = 0)
         {
             // HighLow treats the first register as the high word of the float.
-            var s = ModbusClient.ConvertRegistersToFloat(new[] { input[startReadingFrom], input[startReadingFrom + 1] }, ModbusClient.RegisterOrder.HighLow);
-            return s;
+            return ModbusClient.ConvertRegistersToFloat(new[] { input[startReadingFrom], input[startReadingFrom + 1] }, ModbusClient.RegisterOrder.HighLow);
         }
         public static int fromIntArrayToInt(int[] input, int startReadingFrom = 0)
         {
             // Returns one raw register at the given offset, without conversion.
-            return input[0 + startReadingFrom];
+            return input[startReadingFrom];
         }
         public static long fromIntArrayToLong(int[] input, int startReadingFrom = 0)
         {
-            var s = ModbusClient.ConvertRegistersToLong(new[] { input[startReadingFrom], input[startReadingFrom + 1] }, ModbusClient.RegisterOrder.HighLow);
-            return s;
+            return ModbusClient.ConvertRegistersToLong(new[] { input[startReadingFrom], input[startReadingFrom + 1] }, ModbusClient.RegisterOrder.HighLow);
         }
         /// <summary>
         /// Expects exactly three registers; any other length, or an out-of-range field, yields the
@@ -60,7 +58,7 @@ namespace SMLoggerFree.Converters
                 // Example: in 2024 the prefix is "20", so bytes[5] = 24 gives 2024.
                 // bytes[4]..bytes[0] are month, day, hour, minute and second.
                 string s = DateTime.Now.Year.ToString().Substring(0, 2);
-                return new DateTime(int.Parse(s + bytes[5].ToString()), (int)bytes[4], (int)bytes[3], (int)bytes[2], (int)bytes[1], (int)bytes[0]);
+                return new DateTime(int.Parse(s + bytes[5].ToString()), bytes[4], bytes[3], bytes[2], bytes[1], bytes[0]);
             }
             catch
             {

@@ -100,7 +100,7 @@ namespace SMLoggerFree.Data
 			"Недостаточная сила тока",
 			"Перегрузка по мощности",
 			"Недостаточная мощность",
-		}.ToList();
+		};
 		/// <summary>
 		/// The getter overwrites the backing field from SelectedReportType on every read, so a
 		/// value written through the setter lasts only until the next read. Since the six compared

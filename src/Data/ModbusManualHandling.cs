@@ -63,7 +63,7 @@ namespace SMLoggerFree.Data
             
             for (int pos = 0; pos < len; pos++)
             {
-                crc ^= (ushort)buf[pos];
+                crc ^= buf[pos];
                 for (int i = 8; i != 0; i--)
                 {
                     if ((crc & 0x0001) != 0)

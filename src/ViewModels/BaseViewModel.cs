@@ -24,7 +24,7 @@ namespace SMLoggerFree.ViewModels
                 T oldValue = propertyFiled;
                 propertyFiled = newValue;
                 OnPropertyChanged(propertyName);
-                OnPropertyChanged(propertyName, (object)oldValue, (object)newValue);
+                OnPropertyChanged(propertyName, oldValue, newValue);
             }
         }
 
