@@ -1290,13 +1290,13 @@ namespace SMLoggerFree.Data
 
         //Tcp GSM SERVER REQUEST
         NetworkStream stream;
-        private byte[] ReadDataFromTcpGsm(byte[] msg, bool isWriteOnly)
+        private byte[] ReadDataFromTcpGsm(byte[] msg, bool readReply)
         {
             byte[] response = new byte[25];
             stream.Write(msg, 0, msg.Length);
 
-            // The reply is read only when isWriteOnly is true. Every caller shown passes true.
-            if (isWriteOnly)
+            // The reply is read only when readReply is true. Every caller passes true.
+            if (readReply)
             {
                 Thread.Sleep(50);
                 stream.Read(response, 0, response.Length);
